@@ -20,7 +20,7 @@ namespace SQLComandoExecutator.Controle
         Erro
     }
 
-    public class SQLComandoExecutator
+    public partial class SQLComandoExecutator
     {
         private string servidor = null;
         private string usuario = null;

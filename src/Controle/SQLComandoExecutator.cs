@@ -12,81 +12,6 @@ namespace SQLComandoExecutator.Controle
     public partial class SQLComandoExecutator
     {
         /// <summary>
-        /// Executa os comandos e retorna um array com os retorno do mesmo.
-        /// </summary>
-        /// <param name="servidor">Servidor que será feita a conexão.</param>
-        /// <param name="usuario">Usuário que será utilizado para a conexão.</param>
-        /// <param name="senha">Senha que será utilizada para a conexão.</param>
-        /// <param name="catalogo">Catálogo que será utilizado para a conexão.</param>
-        /// <param name="timeout">Tempo máximo em segundos que será aguardard caso os comandos levem algum tempo para executar.</param>
-        /// <param name="comandos">Comando que será executado.</param>
-        /// <param name="separarComandos">Separa os comandos por ';' caso seja true.</param>
-        /// <exception cref="Exception">Exceção lançada caso ocorra algum erro ao conectar.</exception>
-        /// <returns>Informações sobre os resultados dos comandos.</returns>
-        public async Task<IEnumerable<SQLComandoExecutatorRetorno>> Executar(string servidor, string usuario, string senha, string catalogo, int timeout, string comandos, bool separarComandos)
-        {
-            // Created before the try so the finally block can close it whether or not opening
-            // succeeded. Closing a connection that never opened does not throw.
-            var conexao = new SqlConnection();
-            try
-            {
-                var stringConexao = "";
-                stringConexao += "Data Source=" + servidor + ";";
-                stringConexao += "User Id=" + usuario + ";";
-                stringConexao += "Password=" + senha + ";";
-                // An empty catalog falls back to master: "" gives "Initial Catalog=master;".
-                stringConexao += "Initial Catalog=" + ((catalogo != string.Empty) ? catalogo : "master") + ";";
-                // The same number of seconds bounds the connection attempt here and each command
-                // below. 0 means no limit for either.
-                stringConexao += "Connection Timeout=" + timeout + ";";
-
-                conexao.ConnectionString = stringConexao;
-                
-                // Opens synchronously, so connecting runs on the caller's thread before the first
-                // await.
-                conexao.Open();
-
-                var lstRetorno = new List<SQLComandoExecutatorRetorno>();
-                if (!separarComandos)
-                {
-                    // The whole text goes to the server as one batch and yields exactly one
-                    // result.
-                    lstRetorno.Add(await ExecutarComandoAsync(conexao, comandos, timeout));
-                }
-                else
-                {
-                    // Every ';' splits. "a;b;" gives three commands, the last one empty. They run
-                    // in order, one at a time, on the same open connection.
-                    var arrComandos = comandos.Split(';');
-                    foreach (var comando in arrComandos)
-                    {
-                        lstRetorno.Add(await ExecutarComandoAsync(conexao, comando, timeout));
-                    }
-                }
-
-                return lstRetorno;
-            }
-            catch (Exception ex)
-            {
-                // Any failure, whether connecting or in a single command, ends the run here.
-                // Results already collected are dropped, and the caller gets only this wrapper
-                // with the cause as InnerException.
-                throw new Exception("Erro ao executar os comandos.", ex);
-            }
-            finally
-            {
-                try
-                {
-                    conexao.Close();
-                }
-                catch (Exception ex)
-                {
-                    throw new Exception("Erro ao disconectar do servidor.", ex);
-                }
-            }
-        }
-
-        /// <summary>
         /// Runs one command on a pool thread and packs the outcome as an affected-row count or as a
         /// list of rows.
         /// </summary>
@@ -177,6 +102,11 @@ namespace SQLComandoExecutator.Controle
             }
 
             return lstDados;
+        }
+
+        private string ObterValorColuna(object valor)
+        {
+            return valor is DBNull ? null : valor.ToString();
         }
     }
 }
