@@ -56,9 +56,9 @@ namespace SQLComandoExecutator
                             coluna.Header = item;
                             Binding binding = new Binding();
                             binding.Converter = new RetornarValorArrayStringConverter();
-                            // The converter picks the array entry at this position, so column
-                            // order must match Campos.
-                            binding.ConverterParameter = resultado.Campos.ToList().IndexOf(item);
+                            // The converter picks the array entry at this column's position, so a
+                            // repeated field name still gets its own entry.
+                            binding.ConverterParameter = dataGridResultados.Columns.Count;
                             coluna.Binding = binding;
                             dataGridResultados.Columns.Add(coluna);
                         }

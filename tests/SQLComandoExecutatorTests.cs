@@ -83,12 +83,12 @@ namespace SQLComandoExecutator.Tests
         [Fact]
         public async Task ConsultaEmMinusculasComNuloEPontoEVirgulaFinal()
         {
-            // "select" in any case goes through the reader, NULL shows as empty text, and the empty
-            // piece after the last ';' gives no result.
-            var retorno = Assert.Single(await Executar("", "select 1 AS Um, NULL AS Nada;", true));
+            // "select" in any case goes through the reader, NULL shows as empty text, a repeated
+            // column name keeps its own value, and the empty piece after the last ';' gives no result.
+            var retorno = Assert.Single(await Executar("", "select 1 AS Um, NULL AS Nada, 2 AS Um;", true));
 
             Assert.Equal(SQLComandoExecutatorTipoRetorno.Lista, retorno.Tipo);
-            Assert.Equal(new[] { new[] { "1", "" } }, retorno.Dados);
+            Assert.Equal(new[] { new[] { "1", "", "2" } }, retorno.Dados);
         }
     }
 }

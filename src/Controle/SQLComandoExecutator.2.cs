@@ -117,12 +117,11 @@ namespace SQLComandoExecutator.Controle
                                     while (reader.Read())
                                     {
                                         string[] linha = new string[campos.Count];
-                                        foreach (string campo in campos)
+                                        for (int i = 0; i < campos.Count; i++)
                                         {
-                                            // The reader is indexed by name and the slot found
-                                            // with IndexOf, so when two columns share a name both
-                                            // slots take the first one's position and value.
-                                            linha[campos.IndexOf(campo)] = reader[campo].ToString();
+                                            // The reader is indexed by position, so columns that
+                                            // share a name each keep their own value.
+                                            linha[i] = reader[i].ToString();
                                         }
 
                                         dados.Add(linha);

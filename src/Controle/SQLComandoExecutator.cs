@@ -59,6 +59,9 @@ namespace SQLComandoExecutator.Controle
                                 break;
                             }
                     }
+
+                    // Closed before the next command, which may run on the same connection.
+                    leitor.Close();
                 }
 
                 return retorno;
