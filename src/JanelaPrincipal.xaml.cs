@@ -38,8 +38,8 @@ namespace SQLComandoExecutator
                 // leaves "Query 1" and "Query 2".
                 for (var count = 0; count < tabControlQueries.Items.Count; count++)
                 {
-                    var abaResultado = tabControlQueries.Items[count] as TabItem;
-                    abaResultado.Header = string.Format("Query {0}", count + 1);
+                    var aba = tabControlQueries.Items[count] as TabItem;
+                    aba.Header = string.Format("Query {0}", count + 1);
                 }
             }
 

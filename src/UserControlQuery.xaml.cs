@@ -63,8 +63,8 @@ namespace SQLComandoExecutator
                 // while it is visible.
                 userControlEspera.Visibility = Visibility.Visible;
                 // The check box is not three-state, so clicking it only sets true or false.
-                var resulados = await controle.Executar(textBoxServidor.Text, textBoxUsuario.Text, passwordBoxSenha.Password, textBoxCatalogo.Text, timeout, textBoxComando.Text, checkBoxSepararComandos.IsChecked.Value);
-                ProcessarResultados(resulados);
+                var resultados = await controle.Executar(textBoxServidor.Text, textBoxUsuario.Text, passwordBoxSenha.Password, textBoxCatalogo.Text, timeout, textBoxComando.Text, checkBoxSepararComandos.IsChecked.Value);
+                ProcessarResultados(resultados);
             }
             catch (Exception ex)
             {
