@@ -19,7 +19,7 @@ namespace SQLComandoExecutator.Controle
         {
             return Task.Factory.StartNew(() =>
             {
-                 SQLComandoExecutatorRetorno retorno;
+                SQLComandoExecutatorRetorno retorno;
 
                 using (var cmd = new SqlCommand())
                 {
@@ -96,9 +96,7 @@ namespace SQLComandoExecutator.Controle
                 var arrDado = new List<string>();
                 for (var i = 0; i < dados.FieldCount; i++)
                 {
-                    var dado = ObterValorColuna(dados[i]);
-                    // A value that is not a string becomes null here.
-                    arrDado.Add(dado as string);
+                    arrDado.Add(ObterValorColuna(dados[i]));
                 }
 
                 lstDados.Add(arrDado.ToArray());
